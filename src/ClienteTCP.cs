@@ -130,7 +130,7 @@ namespace ServerChkPrecios
                 
                 Funciones.GrabaLog("cfgRespuesta=" + cfgRespuesta, Global.CarpetaLog, "SvrChk", "I", Global.CantidadDiasLog);
 
-                if (nombreFuncion.Equals(""))
+                if (cfgRespuesta.Equals(""))
                 {
                     throw new Exception("Error de configuracion de función '" + nombreFuncion + "'");
                 }
@@ -173,7 +173,7 @@ namespace ServerChkPrecios
                 {
                     // The logo is sent inline as Base64 text inside the XML, so the terminal needs
                     // no separate file transfer.
-                    Image image = Image.FromFile(Funciones.GetAppPath() + "\\Logo.jpg");
+                    Image image = Image.FromFile(System.IO.Path.Combine(Funciones.GetAppPath(), "Logo.jpg"));
                     string strImage = ObtenerImagen(image, ImageFormat.Jpeg);
                     respuesta = respuesta.Replace("%IMAGEN", strImage);
                 }   

@@ -1,0 +1,1 @@
+SELECT codigo, descripcion, precio FROM productos WHERE codigo = %CODIGO%
