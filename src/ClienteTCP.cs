@@ -31,9 +31,9 @@ namespace ServerChkPrecios
         }
 
         /// <summary>
-        /// Reads in chunks of 10 bytes for as long as DataAvailable is true. A request whose bytes
-        /// arrive after the first gap is cut short, and if nothing has arrived yet the message is
-        /// empty. A multibyte UTF-8 character split across two chunks is decoded badly.
+        /// Waits for the first chunk of 10 bytes, then reads more for as long as DataAvailable is
+        /// true. A request whose bytes arrive after a gap is cut short. A multibyte UTF-8
+        /// character split across two chunks is decoded badly.
         /// </summary>
         public void startClient()
         {
@@ -46,11 +46,12 @@ namespace ServerChkPrecios
                 m = "";
                 Funciones.GrabaLog("SatrtClient - Datos disponibles =" + stream.DataAvailable, Global.CarpetaLog, "SvrChk", "I", false, Global.CantidadDiasLog);
                 int i;
-                while (stream.DataAvailable)
+                do
                 {
                     i = stream.Read(bytes, 0, bytes.Length);
                     m += System.Text.Encoding.UTF8.GetString(bytes, 0, i);
                 }
+                while (stream.DataAvailable);
                 Funciones.GrabaLog("ClienteTCP - Recibí - |" + m + "|", Global.CarpetaLog, "SvrChk", "I", false, Global.CantidadDiasLog);
                 m = ObtenerRespuesta(m);
                 byte[] envio = System.Text.Encoding.UTF8.GetBytes(m);
