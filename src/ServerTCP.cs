@@ -22,12 +22,13 @@ namespace ServerChkPrecios
         }
 
        /// <summary>
-       /// Only sets a flag; the accept loop checks it between connections, so a thread blocked in
-       /// AcceptTcpClient keeps waiting until one more client arrives.
+       /// Sets the flag that the accept loop checks and stops the listener, so that a thread
+       /// blocked in AcceptTcpClient returns, the loop leaves and the port is freed.
        /// </summary>
        public void stopServer()
         {
             _stopServer = true;
+            _server.Stop();
         }
 
         /// <summary>

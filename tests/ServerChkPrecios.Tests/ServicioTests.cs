@@ -84,5 +84,22 @@ namespace ServerChkPrecios.Tests
                 Terminal.Detener(servicio);
             }
         }
+
+        [Fact]
+        public void ElServicioDetenidoLiberaElPuertoYVuelveAIniciar()
+        {
+            int puerto = Terminal.PuertoLibre();
+            Terminal.Detener(Terminal.Iniciar(puerto));
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", puerto));
+            DalravanServerVerificadorPrecios servicio = Terminal.Iniciar(puerto);
+            try
+            {
+                Assert.Contains("<RespuestaConsulta>", Terminal.Consultar(puerto, "<Consulta><Identificacion>000</Identificacion></Consulta>"));
+            }
+            finally
+            {
+                Terminal.Detener(servicio);
+            }
+        }
     }
 }
