@@ -141,14 +141,8 @@ namespace ServerChkPrecios
                 //Reemplazar campos por datos obtenidos         
                 if (respuesta.Contains("%VALOR"))
                 {
-                   ArrayList lstCampos=null;
-                   if (nombreFuncion != "ConsultaClienteBelvaTro")
-                   {
-                       lstCampos = ObtenerCamposConsulta(nombreFuncion);
-                   }
+                   ArrayList lstCampos = ObtenerCamposConsulta(nombreFuncion);
 
-                    // For ConsultaClienteBelvaTro the list stays null, so this line throws and the
-                    // request gets the error screen.
                     if (lstCampos.Count == 0)
                     {
                         throw new Exception("No se encontraron los datos solicitados.");

@@ -1,0 +1,1 @@
+SELECT nombre, puntos FROM clientes WHERE programa = 'Avance' AND tarjeta = %CODIGO%

@@ -1,0 +1,1 @@
+SELECT nombre, puntos FROM clientes WHERE programa = 'BelvaTro' AND tarjeta LIKE %CODIGO%

@@ -1,0 +1,1 @@
+SELECT nombre, puntos FROM clientes WHERE programa = 'Lannevo' AND tarjeta = %CODIGO%
