@@ -59,7 +59,6 @@ namespace ServerChkPrecios.Tests
                 return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             }
         }
-
     }
 
     public class ServicioTests
