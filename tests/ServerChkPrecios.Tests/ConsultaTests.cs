@@ -22,12 +22,21 @@ namespace ServerChkPrecios.Tests
         }
 
         /// <summary>
-        /// The valor attributes of the screen's labels, in order, and their images.
+        /// Asks for the code as a terminal does; see Pantalla.
         /// </summary>
         public List<string> Consultar(string codigo, string atributo = "valor")
         {
+            return Pantalla("<Consulta><Identificacion>" + codigo + "</Identificacion></Consulta>", atributo);
+        }
+
+        /// <summary>
+        /// Sends the request as it is and gives back one attribute (valor unless another is named)
+        /// of each label of the answer's screen, in order.
+        /// </summary>
+        public List<string> Pantalla(string pedido, string atributo = "valor")
+        {
             XmlDocument respuesta = new XmlDocument();
-            respuesta.LoadXml(Terminal.Consultar(Puerto, "<Consulta><Identificacion>" + codigo + "</Identificacion></Consulta>"));
+            respuesta.LoadXml(Terminal.Consultar(Puerto, pedido));
             return respuesta.GetElementsByTagName("Etiqueta").Cast<XmlElement>().Select(e => e.GetAttribute(atributo)).ToList();
         }
 
@@ -61,9 +70,7 @@ namespace ServerChkPrecios.Tests
         [Fact]
         public void UnPedidoQueNoEsXmlDaFuncionNoDefinida()
         {
-            XmlDocument respuesta = new XmlDocument();
-            respuesta.LoadXml(Terminal.Consultar(_servicio.Puerto, "Identificacion 7790002"));
-            Assert.Equal("Función no definida", ((XmlElement)respuesta.GetElementsByTagName("Etiqueta")[0]).GetAttribute("valor"));
+            Assert.Equal(new[] { "Función no definida" }, _servicio.Pantalla("Identificacion 7790002"));
         }
 
         [Fact]
