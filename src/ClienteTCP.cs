@@ -24,6 +24,11 @@ namespace ServerChkPrecios
         /// holds a value once the kind of lookup has been worked out.
         /// </summary>
         private string _codigo = "";
+        /// <summary>
+        /// How long startClient waits for the rest of a request that is not whole XML yet, in
+        /// microseconds.
+        /// </summary>
+        private const int EsperaMicrosegundos = 2000000;
 
         public ClienteTCP(TcpClient clt)
         {
@@ -31,15 +36,18 @@ namespace ServerChkPrecios
         }
 
         /// <summary>
-        /// Waits for the first chunk of 10 bytes, then reads more for as long as DataAvailable is
-        /// true. A request whose bytes arrive after a gap is cut short. A multibyte UTF-8
-        /// character split across two chunks is decoded badly.
+        /// Reads in chunks of 10 bytes until the request is whole: while DataAvailable is true, and
+        /// while it is not whole XML yet, for as long as more bytes arrive within
+        /// EsperaMicrosegundos. The decoder keeps a multibyte UTF-8 character split across two
+        /// chunks for the next one.
         /// </summary>
         public void startClient()
         {
             try
             {
                 Byte[] bytes = new Byte[10];
+                Char[] caracteres = new Char[bytes.Length];
+                Decoder decodificador = System.Text.Encoding.UTF8.GetDecoder();
                 String m = null;
                 m = null;
                 NetworkStream stream = clientSocket.GetStream();
@@ -49,21 +57,42 @@ namespace ServerChkPrecios
                 do
                 {
                     i = stream.Read(bytes, 0, bytes.Length);
-                    m += System.Text.Encoding.UTF8.GetString(bytes, 0, i);
+                    m += new String(caracteres, 0, decodificador.GetChars(bytes, 0, i, caracteres, 0));
                 }
-                while (stream.DataAvailable);
+                while (stream.DataAvailable || (i > 0 && !MensajeCompleto(m) && clientSocket.Client.Poll(EsperaMicrosegundos, SelectMode.SelectRead)));
                 Funciones.GrabaLog("ClienteTCP - Recibí - |" + m + "|", Global.CarpetaLog, "SvrChk", "I", false, Global.CantidadDiasLog);
                 m = ObtenerRespuesta(m);
                 byte[] envio = System.Text.Encoding.UTF8.GetBytes(m);
                 stream.Write(envio, 0, envio.Length);
                 Funciones.GrabaLog("ClienteTCP - Respondí - |" + m + "|", Global.CarpetaLog, "SvrChk", "I", false, Global.CantidadDiasLog);
                 stream.Close();
-                clientSocket.Close();
            
             }
             catch (Exception ex)
             {
                 Funciones.GrabaLog("ClienteTCP - startClient - " + ex.Message, Global.CarpetaLog, "SvrChk", "E", false, Global.CantidadDiasLog);
+            }
+            finally
+            {
+                clientSocket.Close();
+            }
+        }
+
+        /// <summary>
+        /// True once the text read so far loads as an XML document.
+        /// </summary>
+        private static bool MensajeCompleto(string mensaje)
+        {
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(mensaje);
+                return true;
+            }
+            catch (XmlException)
+            {
+                return false;
             }
         }
 
@@ -168,9 +197,11 @@ namespace ServerChkPrecios
                 {
                     // The logo is sent inline as Base64 text inside the XML, so the terminal needs
                     // no separate file transfer.
-                    Image image = Image.FromFile(System.IO.Path.Combine(Funciones.GetAppPath(), "Logo.jpg"));
-                    string strImage = ObtenerImagen(image, ImageFormat.Jpeg);
-                    respuesta = respuesta.Replace("%IMAGEN", strImage);
+                    using (Image image = Image.FromFile(System.IO.Path.Combine(Funciones.GetAppPath(), "Logo.jpg")))
+                    {
+                        string strImage = ObtenerImagen(image, ImageFormat.Jpeg);
+                        respuesta = respuesta.Replace("%IMAGEN", strImage);
+                    }
                 }   
                
                 return respuesta;
@@ -245,7 +276,7 @@ namespace ServerChkPrecios
 
         /// <summary>
         /// The layout is the file named after the function; when that file is missing, Error.xml is
-        /// used, and its %ERROR% placeholder is not filled in here.
+        /// used, with its %ERROR% placeholder filled with the configuration error.
         /// </summary>
         private string ObtenerConfigRespuesta(string nombreFuncion)
         {
@@ -265,6 +296,7 @@ namespace ServerChkPrecios
                 StreamReader sr = new StreamReader(nombreArchivoError);
                 respuesta = sr.ReadToEnd();
                 sr.Close();
+                respuesta = respuesta.Replace("%ERROR%", Funciones.FiltrarXML("Error de configuracion de función '" + nombreFuncion + "'"));
             }
             
 
@@ -334,29 +366,33 @@ namespace ServerChkPrecios
                 }
                 else
                 {
-                    OdbcConnection cnn = new OdbcConnection();
-                    cnn.ConnectionString = odbc;
-                    Funciones.GrabaLog("ObtenerCamposConsulta - Abre conexión ODBC", Global.CarpetaLog, "SvrChk", "I", Global.CantidadDiasLog);
-                    cnn.Open();
-                    OdbcCommand cmd = new OdbcCommand(SQL, cnn);
-                    // ODBC parameters are bound by position, so the names given here are not used
-                    // for matching.
-                    for (int p = 0; p < cantidadParametros; p++)
+                    using (OdbcConnection cnn = new OdbcConnection())
                     {
-                        cmd.Parameters.AddWithValue("@codigo" + p, _codigo);
-                    }
-                    OdbcDataReader dr = cmd.ExecuteReader();
-                    while (dr.Read())
-                    {
-                        int i = 0;
-                        i = 0;
-                        for (; i < dr.FieldCount; i++)
+                        cnn.ConnectionString = odbc;
+                        Funciones.GrabaLog("ObtenerCamposConsulta - Abre conexión ODBC", Global.CarpetaLog, "SvrChk", "I", Global.CantidadDiasLog);
+                        cnn.Open();
+                        OdbcCommand cmd = new OdbcCommand(SQL, cnn);
+                        // ODBC parameters are bound by position, so the names given here are not used
+                        // for matching.
+                        for (int p = 0; p < cantidadParametros; p++)
                         {
-                            lstCampos.Add(dr[i].ToString());
+                            cmd.Parameters.AddWithValue("@codigo" + p, _codigo);
                         }
+                        using (OdbcDataReader dr = cmd.ExecuteReader())
+                        {
+                            while (dr.Read())
+                            {
+                                int i = 0;
+                                i = 0;
+                                for (; i < dr.FieldCount; i++)
+                                {
+                                    lstCampos.Add(dr[i].ToString());
+                                }
+                            }
+                            dr.Close();
+                        }
+                        cnn.Close();
                     }
-                    dr.Close();
-                    cnn.Close();
                 }
 
                 return lstCampos;

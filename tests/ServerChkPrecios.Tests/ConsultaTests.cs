@@ -68,6 +68,12 @@ namespace ServerChkPrecios.Tests
         }
 
         [Fact]
+        public void UnPedidoQueLlegaEnDosPartesSeLeeEntero()
+        {
+            Assert.Contains("valor='Aceite de Girasol, 900ml'", Terminal.Consultar(_servicio.Puerto, "<Consulta><Identificacion>77900", "02</Identificacion></Consulta>"));
+        }
+
+        [Fact]
         public void UnPedidoQueNoEsXmlDaFuncionNoDefinida()
         {
             Assert.Equal(new[] { "Función no definida" }, _servicio.Pantalla("Identificacion 7790002"));

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -48,14 +49,24 @@ namespace ServerChkPrecios.Tests
             typeof(DalravanServerVerificadorPrecios).GetMethod(metodo, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(servicio, argumentos);
         }
 
-        public static string Consultar(int puerto, string pedido)
+        /// <summary>
+        /// Sends the request's parts half a second apart, as separate network segments.
+        /// </summary>
+        public static string Consultar(int puerto, params string[] partes)
         {
             using (TcpClient cliente = new TcpClient("127.0.0.1", puerto))
             {
                 cliente.ReceiveTimeout = 10000;
                 NetworkStream stream = cliente.GetStream();
-                byte[] envio = Encoding.UTF8.GetBytes(pedido);
-                stream.Write(envio, 0, envio.Length);
+                for (int n = 0; n < partes.Length; n++)
+                {
+                    if (n > 0)
+                    {
+                        Thread.Sleep(500);
+                    }
+                    byte[] envio = Encoding.UTF8.GetBytes(partes[n]);
+                    stream.Write(envio, 0, envio.Length);
+                }
                 return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             }
         }
