@@ -49,7 +49,6 @@ namespace ServerChkPrecios
                 Char[] caracteres = new Char[bytes.Length];
                 Decoder decodificador = System.Text.Encoding.UTF8.GetDecoder();
                 String m = null;
-                m = null;
                 NetworkStream stream = clientSocket.GetStream();
                 m = "";
                 Funciones.GrabaLog("SatrtClient - Datos disponibles =" + stream.DataAvailable, Global.CarpetaLog, "SvrChk", "I", false, Global.CantidadDiasLog);
@@ -181,7 +180,6 @@ namespace ServerChkPrecios
                     int ID = 0;
                     String var = "";
                     String strValue = "";
-                    i = 0;
                     for (; i < lstCampos.Count; i++)
                     {
                         // Placeholders are 1-based, while the list is 0-based.
@@ -383,7 +381,6 @@ namespace ServerChkPrecios
                             while (dr.Read())
                             {
                                 int i = 0;
-                                i = 0;
                                 for (; i < dr.FieldCount; i++)
                                 {
                                     lstCampos.Add(dr[i].ToString());
