@@ -449,8 +449,6 @@ namespace ServerChkPrecios
                 if (System.IO.File.Exists(nombreArchivoPL))
                 {
                     Int32 nroLinea = 0;
-                    Object carSepArchivo;
-                    carSepArchivo = System.Convert.ToChar(separador);
                     String[] arrayDatos = new String[255];
 
                     Boolean encontroPrecio = false;
