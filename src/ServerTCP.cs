@@ -44,7 +44,7 @@ namespace ServerChkPrecios
                 {
                     // The port is read back from the endpoint the listener was built with, so the
                     // check below tests the same port that Start will bind.
-                    int PortServer = Funciones.CInt(((System.Net.IPEndPoint)_server.LocalEndpoint).Port.ToString());
+                    int PortServer = ((System.Net.IPEndPoint)_server.LocalEndpoint).Port;
                     if (PuertoDisponible(PortServer) == false)
                     {
                         throw new Exception("El puerto " + PortServer.ToString() + " no está disponible");
