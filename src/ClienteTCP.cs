@@ -178,17 +178,17 @@ namespace ServerChkPrecios
 
                     int i = 0;
                     int ID = 0;
-                    String var = "";
+                    String marcador = "";
                     String strValue = "";
                     for (; i < lstCampos.Count; i++)
                     {
                         // Placeholders are 1-based, while the list is 0-based.
                         ID = i + 1;
-                        var = "%VALOR" + ID + "%";
+                        marcador = "%VALOR" + ID + "%";
                         // Values are passed through FiltrarXML before being put into the layout,
                         // which is XML.
                         strValue = Funciones.FiltrarXML(lstCampos[i].ToString());
-                        respuesta = respuesta.Replace(var, strValue);
+                        respuesta = respuesta.Replace(marcador, strValue);
                     }
                 }
                 else if (respuesta.Contains("%IMAGEN"))
@@ -448,7 +448,7 @@ namespace ServerChkPrecios
                 //abre archivo de productos (Formato CODIGO + DESCRIPCION_PROD + PRECIO)
                 if (System.IO.File.Exists(nombreArchivoPL))
                 {
-                    Int32 nroLinea = 0;
+                    Int32 cantidadCampos = 0;
                     String[] arrayDatos = new String[255];
 
                     Boolean encontroPrecio = false;
@@ -460,8 +460,8 @@ namespace ServerChkPrecios
                     while (lineaArchivo != null)
                     {
 
-                        nroLinea = Funciones.SplitLineSep(arrayDatos, lineaArchivo, separador);
-                        if (nroLinea != 3)
+                        cantidadCampos = Funciones.SplitLineSep(arrayDatos, lineaArchivo, separador);
+                        if (cantidadCampos != 3)
                         {
                             //No cuenta con 3 campos
                             Funciones.GrabaLog("LeerEnArchivoTexto - Se encontro un registro que no contine 3 campos." + lineaArchivo, Global.CarpetaLog, "SvrChk", "I", Global.CantidadDiasLog);
